@@ -3,6 +3,8 @@ using LiveSplit.UI.Components;
 using System;
 using UpdateManager;
 
+[assembly: ComponentFactory(typeof(LiveSplit.Analytics.AnalyticsComponentFactory))]
+
 namespace LiveSplit.Analytics
 {
     public class AnalyticsComponentFactory : IComponentFactory, IUpdateable
