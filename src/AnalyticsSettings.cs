@@ -33,7 +33,10 @@ namespace LiveSplit.Analytics
         public int TimePrecision { get; set; } = -1;
 
         // Upload endpoint; the proxy server is used when the bypass option is enabled.
-        public string ApiUrl => UseProxyBypass ? PROXY_API_URL : DEFAULT_API_URL;
+        // LSS_API_URL and LSS_PROXY_API_URL, when set, point them elsewhere (e.g. at a local server).
+        public string ApiUrl => UseProxyBypass
+            ? System.Environment.GetEnvironmentVariable("LSS_PROXY_API_URL") ?? PROXY_API_URL
+            : System.Environment.GetEnvironmentVariable("LSS_API_URL") ?? DEFAULT_API_URL;
 
         public AnalyticsSettings()
         {
