@@ -113,9 +113,11 @@ namespace LiveSplit.Analytics.Tests
             });
         }
 
-        public Request Next()
+        // The next upload; with logging on, once the component has logged its end.
+        public Request Next(bool logged = true)
         {
             Assert.True(Requests.TryTake(out var request, 10000), "no upload arrived");
+            if (logged) Host.WaitForLog("Upload successful!");
             return request;
         }
 

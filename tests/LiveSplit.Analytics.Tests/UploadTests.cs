@@ -160,7 +160,7 @@ namespace LiveSplit.Analytics.Tests
             {
                 string header = File.ReadAllText(Host.LogPath);
                 Host.Play(component, state, TimeSpan.FromSeconds(95), true);
-                server.Next();
+                server.Next(logged: false);
                 System.Threading.Thread.Sleep(300);
                 Assert.Equal(header, File.ReadAllText(Host.LogPath));
             }
