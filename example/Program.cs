@@ -16,7 +16,7 @@ using UpdateManager;
 
 namespace LiveSplit.Analytics.Example
 {
-    internal static class Program
+    public static class Program
     {
         private static int Main(string[] args)
         {
@@ -85,20 +85,26 @@ namespace LiveSplit.Analytics.Example
             var attempt = state.Run.AttemptHistory.Last();
             bool finished = attempt.Time.RealTime.HasValue || attempt.Time.GameTime.HasValue;
             var live = attempt.Ended.Value.Time - attempt.Started.Value.Time;
-            state.CallStart();
-            state.CurrentPhase = TimerPhase.Running;
-            state.CurrentTime = finished ? attempt.Time : new Time(live, live);
-            component.Update(null, state, 0, 0, LayoutMode.Vertical);
-            var before = finished ? TimerPhase.Ended : TimerPhase.Running;
-            state.CurrentPhase = TimerPhase.NotRunning;
-            Console.WriteLine($"Reset attempt #{attempt.Index} ({before}, {state.CurrentTime.RealTime})");
-            state.CallReset(before);
+            Console.WriteLine($"Replaying attempt #{attempt.Index} ({(finished ? "finished" : "reset while running")})");
+            Replay(component, state, finished ? attempt.Time : new Time(live, live), finished);
 
             WaitForBackgroundWork();
             component.Dispose();
             Console.WriteLine("Log: " + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "LiveSplit", "lss_auto_upload.log"));
             return 0;
+        }
+
+        // Start, run until the live time, finish or not, then reset, as LiveSplit's timer reports it.
+        public static void Replay(IComponent component, LiveSplitState state, Time live, bool finished)
+        {
+            state.CallStart();
+            state.CurrentPhase = TimerPhase.Running;
+            state.CurrentTime = live;
+            component.Update(null, state, 0, 0, LayoutMode.Vertical);
+            state.CurrentPhase = TimerPhase.NotRunning;
+            state.CurrentTime = new Time(TimeSpan.Zero, TimeSpan.Zero);
+            state.CallReset(finished ? TimerPhase.Ended : TimerPhase.Running);
         }
 
         // The component uploads on a thread-pool task: wait until it has begun (if it has not already ended) and ended.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -43,25 +42,14 @@ namespace LiveSplit.Analytics.Tests
             return document.DocumentElement;
         }
 
-        // Start, run until the live time, finish or not, then reset.
-        public static void Play(IComponent component, LiveSplitState state, TimeSpan live, bool finished)
-        {
-            state.CallStart();
-            state.CurrentPhase = TimerPhase.Running;
-            state.CurrentTime = new Time(live, live);
-            component.Update(null, state, 0, 0, LiveSplit.UI.LayoutMode.Vertical);
-            var before = finished ? TimerPhase.Ended : TimerPhase.Running;
-            state.CurrentPhase = TimerPhase.NotRunning;
-            state.CurrentTime = new Time(TimeSpan.Zero, TimeSpan.Zero);
-            state.CallReset(before);
-        }
+        public static void Play(IComponent component, LiveSplitState state, TimeSpan live, bool finished) =>
+            Example.Program.Replay(component, state, new Time(live, live), finished);
 
-        public static string WaitForLog(string text)
+        public static void WaitForLog(string text)
         {
             for (int i = 0; i < 200; i++)
             {
-                string log = File.ReadAllText(LogPath);
-                if (log.Contains(text)) return log;
+                if (File.ReadAllText(LogPath).Contains(text)) return;
                 Thread.Sleep(50);
             }
             throw new TimeoutException($"'{text}' not in the log:\n{File.ReadAllText(LogPath)}");
