@@ -82,9 +82,15 @@ namespace LiveSplit.Analytics.Example
             }
 
             // 5. Replay the last attempt as the timer reports it, then reset.
+            if (state.Run.AttemptHistory.Count == 0)
+            {
+                Console.Error.WriteLine($"{args[0]} has no attempt to replay");
+                return 1;
+            }
             var attempt = state.Run.AttemptHistory.Last();
             bool finished = attempt.Time.RealTime.HasValue || attempt.Time.GameTime.HasValue;
-            var live = attempt.Ended.Value.Time - attempt.Started.Value.Time;
+            // Older splits files write attempts without dates: then the live time is unknown.
+            TimeSpan? live = attempt.Ended?.Time - attempt.Started?.Time;
             Console.WriteLine($"Replaying attempt #{attempt.Index} ({(finished ? "finished" : "reset while running")})");
             Replay(component, state, finished ? attempt.Time : new Time(live, live), finished);
 
