@@ -23,6 +23,13 @@ namespace LiveSplit.Analytics.Tests
         public static string LogPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveSplit", "lss_auto_upload.log");
 
+        // Read as an editor would, sharing the file: under Mono a plain read makes the component's append fail.
+        public static string ReadLog()
+        {
+            using (var reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         public static IComponent Load(LiveSplitState state, XmlElement settings)
         {
             var attribute = typeof(AnalyticsComponent).Assembly.GetCustomAttribute<ComponentFactoryAttribute>();
@@ -49,10 +56,10 @@ namespace LiveSplit.Analytics.Tests
         {
             for (int i = 0; i < 200; i++)
             {
-                if (File.ReadAllText(LogPath).Contains(text)) return;
+                if (ReadLog().Contains(text)) return;
                 Thread.Sleep(50);
             }
-            throw new TimeoutException($"'{text}' not in the log:\n{File.ReadAllText(LogPath)}");
+            throw new TimeoutException($"'{text}' not in the log:\n{ReadLog()}");
         }
     }
 

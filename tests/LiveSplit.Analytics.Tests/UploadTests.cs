@@ -158,11 +158,11 @@ namespace LiveSplit.Analytics.Tests
             using (var server = new Listener())
             using (var component = Host.Load(state, Host.Settings(logging: false)))
             {
-                string header = File.ReadAllText(Host.LogPath);
+                string header = Host.ReadLog();
                 Host.Play(component, state, TimeSpan.FromSeconds(95), true);
                 server.Next(logged: false);
                 System.Threading.Thread.Sleep(300);
-                Assert.Equal(header, File.ReadAllText(Host.LogPath));
+                Assert.Equal(header, Host.ReadLog());
             }
         }
     }
