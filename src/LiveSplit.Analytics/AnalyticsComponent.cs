@@ -41,9 +41,9 @@ namespace LiveSplit.Analytics
                 LogToFile("===== COMPONENT CONSTRUCTOR START =====");
                 
                 // 1. Disable "Expect: 100-continue" header
-                // 2. Enable TLS 1.2 (3072) and TLS 1.3 (12288) explicitly
+                // 2. Enable TLS 1.2 and TLS 1.3 explicitly
                 System.Net.ServicePointManager.Expect100Continue = false;
-                System.Net.ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288);
+                System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 LogToFile($"TLS 1.2/1.3 enabled");
                 
                 _state = state;
