@@ -800,24 +800,24 @@ namespace LiveSplit.Analytics
                     var todayBest = segData.TodayTimes.Min();
                     
                     // How much today's best beats the best segment
-                    var segLoss = segData.BestTime - todayBest;
-                    bool hasNewGold = segLoss > 0.01;
-                    string segGain;
+                    var segGain = segData.BestTime - todayBest;
+                    bool hasNewGold = segGain > 0.01;
+                    string segLossStr;
                     if (!hasNewGold && (todayAvg - segData.BestTime) > 0.01) 
-                        segGain = FormatTime(todayAvg - segData.BestTime);
+                        segLossStr = FormatTime(todayAvg - segData.BestTime);
                     else 
-                        segGain = "-";
-                    string segLossStr = hasNewGold ? FormatTime(segLoss) : "-";
+                        segLossStr = "-";
+                    string segGainStr = hasNewGold ? FormatTime(segGain) : "-";
                     
                     timeAnalysis[segData.Name] = new
                     {
-                        losses = segGain,
-                        gains = segLossStr,
+                        losses = segLossStr,
+                        gains = segGainStr,
                         todayAvg = FormatTime(todayAvg),
                         todaySamples = segData.TodayTimes.Count
                     };
                     
-                    LogToFile($"  {segData.Name}: losses={segGain}, gains={segLossStr}, todayAvg={FormatTime(todayAvg)}, todayBest={FormatTime(todayBest)}, hasNewGold={hasNewGold}");
+                    LogToFile($"  {segData.Name}: losses={segLossStr}, gains={segGainStr}, todayAvg={FormatTime(todayAvg)}, todayBest={FormatTime(todayBest)}, hasNewGold={hasNewGold}");
                 }
                 else
                 {
