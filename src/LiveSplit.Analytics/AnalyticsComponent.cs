@@ -415,9 +415,9 @@ namespace LiveSplit.Analytics
             int h = (int)(totalMs / 3600000);
             long remainMs = totalMs - (h * 3600000L);
             int m = (int)(remainMs / 60000);
-            long remainMs2 = remainMs - (m * 60000L);
-            int s = (int)(remainMs2 / 1000);
-            int ms = (int)(remainMs2 - (s * 1000L));
+            long secondsPartMs = remainMs - (m * 60000L);
+            int s = (int)(secondsPartMs / 1000);
+            int ms = (int)(secondsPartMs - (s * 1000L));
             
             // Build fraction string based on precision
             string fracStr;
@@ -542,7 +542,7 @@ namespace LiveSplit.Analytics
             var segmentDataList = new List<SegmentData>(); // Store full segment data for later analysis
             
             double totalPlaytime = 0;
-            double prevSegmentBest = 0;
+            double prevPbCumulative = 0;
             
             // Process segments with deduplication of names
             // Count occurrences of each segment name
@@ -626,7 +626,7 @@ namespace LiveSplit.Analytics
                 double pbCumulative = (pbDurationSpan.HasValue && pbDurationSpan.Value.TotalSeconds > 0) ? pbDurationSpan.Value.TotalSeconds : 0;
                 
                 // Calculate the SPLIT time for this segment (exact duration within the run)
-                double pbDuration = pbCumulative > 0 ? pbCumulative - prevSegmentBest : 0;
+                double pbDuration = pbCumulative > 0 ? pbCumulative - prevPbCumulative : 0;
                 
                 // Calculate difference: Split Time - Best Segment
                 // If Split < BestSeg, this value becomes negative (indicates Gold)
@@ -733,7 +733,7 @@ namespace LiveSplit.Analytics
                 });
 
                 // Update prev for next segment
-                if (pbCumulative > 0) prevSegmentBest = pbCumulative;
+                if (pbCumulative > 0) prevPbCumulative = pbCumulative;
                 
                 segmentIndex++;
             }
@@ -999,12 +999,12 @@ namespace LiveSplit.Analytics
             
             if (runHasAttempts)
             {
-                var currentTimeRunning = primaryTimingMethod != TimingMethod.RealTime 
+                var lastAttemptTime = primaryTimingMethod != TimingMethod.RealTime 
                     ? lastAttempt.Time.GameTime 
                     : lastAttempt.Time.RealTime;
-                if (currentTimeRunning != null && currentTimeRunning.Value.TotalSeconds > 0)
+                if (lastAttemptTime != null && lastAttemptTime.Value.TotalSeconds > 0)
                 {
-                    currentAttemptTime = currentTimeRunning.Value.TotalSeconds;
+                    currentAttemptTime = lastAttemptTime.Value.TotalSeconds;
                 }
                 // FALLBACK to captured time
                 else
@@ -1020,10 +1020,10 @@ namespace LiveSplit.Analytics
             // - "new_pb": reset after finishing, faster than every earlier attempt
             // - "finished": reset after finishing
             // - "reset": reset before finishing (died, bad run)
-            bool lastActionWasReset = (_lastResetPhase == TimerPhase.Ended && currentAttemptTime > 0);
+            bool isFinished = (_lastResetPhase == TimerPhase.Ended && currentAttemptTime > 0);
 
             // Check if this run beat the previous PB (all attempts except the last one, which is this run)
-            double priorBestMs = double.MaxValue;
+            double priorBestSeconds = double.MaxValue;
             if (runHasAttempts)
             {
                 foreach (var att in run.AttemptHistory)
@@ -1034,22 +1034,22 @@ namespace LiveSplit.Analytics
                         : att.Time.RealTime;
                     if (attemptTime != null && attemptTime.Value.TotalSeconds > 0)
                     {
-                        if (attemptTime.Value.TotalSeconds < priorBestMs)
-                            priorBestMs = attemptTime.Value.TotalSeconds;
+                        if (attemptTime.Value.TotalSeconds < priorBestSeconds)
+                            priorBestSeconds = attemptTime.Value.TotalSeconds;
                     }
                 }
             }
-            bool isNewPB = (lastActionWasReset && currentAttemptTime > 0 && currentAttemptTime < priorBestMs);
+            bool isNewPB = (isFinished && currentAttemptTime > 0 && currentAttemptTime < priorBestSeconds);
 
             string runStatus;
             if (isNewPB)
                 runStatus = "new_pb";
-            else if (lastActionWasReset)
+            else if (isFinished)
                 runStatus = "finished";
             else
                 runStatus = "reset";
 
-            string previousBestDisplay = priorBestMs == double.MaxValue ? (string)null : FormatTime(priorBestMs);
+            string previousBestDisplay = priorBestSeconds == double.MaxValue ? (string)null : FormatTime(priorBestSeconds);
             LogToFile($"===== FINAL STATS =====");
             LogToFile($"PB: {FormatTime(personalBest.TotalSeconds)} ({currentTimingType})");
             LogToFile($"Total playtime: {FormatTime(totalPlaytimeManual)}");
@@ -1058,7 +1058,7 @@ namespace LiveSplit.Analytics
             LogToFile($"Completed today: {todayCompleted}/{todayAttemptCount}");
             LogToFile($"Run status: {runStatus} (resetPhase={_lastResetPhase}, lastRun={FormatTime(currentAttemptTime)}, prevBest={previousBestDisplay ?? "-"})");
             
-            var secondaryData = new { 
+            var uploadData = new { 
                 gameName = gameName,
                 category = category,
                 
@@ -1066,7 +1066,7 @@ namespace LiveSplit.Analytics
                 timePrecision = _currentPrecision, // 0=sec, 1=tenths, 2=hundredths, 3=ms
                 runStatus = runStatus,
                 isNewPB = isNewPB,
-                isFinished = lastActionWasReset,
+                isFinished = isFinished,
                 currentAttemptTime = FormatTime(currentAttemptTime),
                 currentAttemptTimeSeconds = currentAttemptTime,
                 // Formatted time of the best run before this one (null if there is none).
@@ -1102,7 +1102,7 @@ namespace LiveSplit.Analytics
             };
             
             LogToFile($"===== DATA ANALYSIS COMPLETE =====");
-            return secondaryData;
+            return uploadData;
         }
 
 
