@@ -510,7 +510,7 @@ namespace LiveSplit.Analytics
 
                     int attemptIndex = attempt.Index;
                     string startedStr = startedUtc.ToString("yyyy-MM-dd HH:mm:ss");
-                    string endedStr = attempt.Ended != null ? attempt.Ended.Value.Time.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") : (string)null;
+                    string endedStr = attempt.Ended != null ? attempt.Ended.Value.Time.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") : null;
                     double timeInSeconds = primaryTime.HasValue ? primaryTime.Value.TotalSeconds : 0;
                     bool isCompleted = (attempt.Time.RealTime.HasValue || attempt.Time.GameTime.HasValue);
 
@@ -1049,7 +1049,7 @@ namespace LiveSplit.Analytics
             else
                 runStatus = "reset";
 
-            string previousBestDisplay = priorBestSeconds == double.MaxValue ? (string)null : FormatTime(priorBestSeconds);
+            string previousBestDisplay = priorBestSeconds == double.MaxValue ? null : FormatTime(priorBestSeconds);
             LogToFile($"===== FINAL STATS =====");
             LogToFile($"PB: {FormatTime(personalBest.TotalSeconds)} ({currentTimingType})");
             LogToFile($"Total playtime: {FormatTime(totalPlaytimeManual)}");
