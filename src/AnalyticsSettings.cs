@@ -23,7 +23,7 @@ namespace LiveSplit.Analytics
         private CheckBox chkEnableLogging;
         private ComboBox cboTimePrecision;
         private Label lblTimePrecision;
-        private LinkLabel linkLabel;
+        private LinkLabel linkApiKey;
         private Label lblInfo;
 
         public string ApiKey { get; set; } = "";
@@ -153,14 +153,14 @@ namespace LiveSplit.Analytics
             };
             this.Controls.Add(lblInfo);
 
-            linkLabel = new LinkLabel
+            linkApiKey = new LinkLabel
             {
                 Text = "Get your API key from: uploads.example/settings.php",
                 Location = new Point(10, 255),
                 AutoSize = true,
                 Font = new Font("Segoe UI", 9F)
             };
-            linkLabel.LinkClicked += (s, e) =>
+            linkApiKey.LinkClicked += (s, e) =>
             {
                 try
                 {
@@ -168,16 +168,16 @@ namespace LiveSplit.Analytics
                 }
                 catch { }
             };
-            this.Controls.Add(linkLabel);
+            this.Controls.Add(linkApiKey);
 
-            LinkLabel linkLabel2 = new LinkLabel
+            LinkLabel linkDiscord = new LinkLabel
             {
                 Text = "Join our Discord",
                 Location = new Point(10, 280),
                 AutoSize = true,
                 Font = new Font("Segoe UI", 9F)
             };
-            linkLabel2.LinkClicked += (s, e) =>
+            linkDiscord.LinkClicked += (s, e) =>
             {
                 try
                 {
@@ -185,7 +185,7 @@ namespace LiveSplit.Analytics
                 }
                 catch { }
             };
-            this.Controls.Add(linkLabel2);
+            this.Controls.Add(linkDiscord);
 
             Label lblVersion = new Label
             {
