@@ -541,7 +541,7 @@ namespace LiveSplit.Analytics
             var segmentStats = new List<object>();
             var segmentDataList = new List<SegmentData>(); // Store full segment data for later analysis
             
-            double totalPlaytime = 0;
+            double sumOfBest = 0;
             double prevPbCumulative = 0;
             
             // Process segments with deduplication of names
@@ -558,7 +558,7 @@ namespace LiveSplit.Analytics
             // Create deduplicated display names
             var displayNames = new List<string>();
             var nameUsageCounter = new Dictionary<string, int>();
-            int unnamedIndex = 0;
+            int displayIndex = 0;
             
             foreach (var segment in run)
             {
@@ -567,7 +567,7 @@ namespace LiveSplit.Analytics
                 
                 if (string.IsNullOrWhiteSpace(rawName))
                 {
-                    displayName = $"Segment {unnamedIndex + 1}";
+                    displayName = $"Segment {displayIndex + 1}";
                 }
                 else if (nameCounts.ContainsKey(rawName) && nameCounts[rawName] > 1)
                 {
@@ -582,7 +582,7 @@ namespace LiveSplit.Analytics
                 }
                 
                 displayNames.Add(displayName);
-                unnamedIndex++;
+                displayIndex++;
             }
             
             LogToFile("===== PROCESSING SEGMENTS =====");
@@ -603,7 +603,7 @@ namespace LiveSplit.Analytics
                 }
                 
                 var bestSegment = bestSegTime.TotalSeconds;
-                totalPlaytime += bestSegment;
+                sumOfBest += bestSegment;
                 
                 // Get both best times for display (using BestSegmentTime, not SegmentHistory!)
                 var bestSegRT = segment.BestSegmentTime.RealTime;
@@ -719,7 +719,7 @@ namespace LiveSplit.Analytics
                     bestTimeGT = bestSegmentGameStr,
                     avgTime = FormatTime(avgTime),
                     sampleSize = historyRaw.Count,
-                    playtime = FormatTime(totalPlaytime),
+                    playtime = FormatTime(sumOfBest),
                     // PB data for frontend display
                     pbTime = pbStr,
                     pbDifference = diffStr,
