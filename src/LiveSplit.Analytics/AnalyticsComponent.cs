@@ -1096,8 +1096,8 @@ namespace LiveSplit.Analytics
                 
                 segments = segmentStats,
                 attempts = attemptHistory,
-                deathPointsToday = deathCounts, // New field for "Where Final Death"
-                timeAnalysis = timeAnalysis,    // New field for "Ganhos y Pérdidas"
+                deathPointsToday = deathCounts, // For "Where Final Death"
+                timeAnalysis = timeAnalysis,    // For "Ganhos y Pérdidas"
                 pbHistory = pbHistory          // History of PBs achieved over time
             };
             
